@@ -41,28 +41,28 @@ namespace AbominationSensor
                         continue;
                     }
                     int offset = vertices.Count;
-                    for (int value = 0; value < part.vertices.Length; value += 3)
+                    for (int coordinate = 0; coordinate < part.vertices.Length; coordinate += 3)
                     {
-                        vertices.Add(new Vector3(part.vertices[value], part.vertices[value + 1], part.vertices[value + 2]));
+                        vertices.Add(new Vector3(part.vertices[coordinate], part.vertices[coordinate + 1], part.vertices[coordinate + 2]));
                     }
-                    foreach (int index2 in part.triangles)
+                    foreach (int triangle in part.triangles)
                     {
-                        triangles.Add(offset + index2);
+                        triangles.Add(offset + triangle);
                     }
                 }
                 if (vertices.Count == 0)
                 {
                     continue;
                 }
-                RelicMaterial material2 = model.palette[index];
-                Color color = new Color(material2.color[0], material2.color[1], material2.color[2]);
-                Material material = ControllerMaterial(source, color);
-                if (material2.emission > 0 && material.HasProperty("_EmissionColor"))
+                RelicMaterial relicMaterial = model.palette[index];
+                Color color = new Color(relicMaterial.color[0], relicMaterial.color[1], relicMaterial.color[2]);
+                Material material = TintedMaterial(source, color);
+                if (relicMaterial.emission > 0 && material.HasProperty("_EmissionColor"))
                 {
                     material.EnableKeyword("_EMISSION");
-                    material.SetColor("_EmissionColor", color * material2.emission);
+                    material.SetColor("_EmissionColor", color * relicMaterial.emission);
                 }
-                AddMesh(root.transform, material2.name, vertices, triangles, material);
+                AddMesh(root.transform, relicMaterial.name, vertices, triangles, material);
             }
             foreach (Renderer renderer in renderers)
             {
@@ -89,7 +89,7 @@ namespace AbominationSensor
             }
         }
 
-        private static Material ControllerMaterial(Material source, Color color)
+        private static Material TintedMaterial(Material source, Color color)
         {
             Material material = UnityEngine.Object.Instantiate(source);
             if (material.HasProperty("_MainTex"))
