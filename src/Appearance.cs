@@ -215,12 +215,8 @@ namespace AbominationSensor
                     if (step > 0)
                     {
                         int index = first + (step - 1) * 2;
-                        int a = index;
-                        int b = index + 1;
-                        int c = index + 3;
-                        int d = index + 2;
-                        Quad(triangles, a, b, c, d);
-                        Quad(triangles, d, c, b, a);
+                        Quad(triangles, index, index + 1, index + 3, index + 2);
+                        Quad(triangles, index + 2, index + 3, index + 1, index);
                     }
                 }
             }
@@ -270,10 +266,10 @@ namespace AbominationSensor
             child.AddComponent<MeshRenderer>().sharedMaterial = material;
         }
 
-        private static void Quad(List<int> t, int a, int b, int c, int d)
+        private static void Quad(List<int> triangles, int a, int b, int c, int d)
         {
-            t.Add(a); t.Add(c); t.Add(b);
-            t.Add(a); t.Add(d); t.Add(c);
+            triangles.Add(a); triangles.Add(c); triangles.Add(b);
+            triangles.Add(a); triangles.Add(d); triangles.Add(c);
         }
     }
 }
