@@ -164,7 +164,7 @@ namespace AbominationSensor
             if (player.IsDead() || player.InCutscene() || player.IsTeleporting()) return;
             List<Vector3> found = new List<Vector3>();
             Vector3 origin = player.transform.position;
-            float rangeValue = Valid(radius, 100f);
+            float range = Valid(radius, 100f);
             foreach (Character character in Character.GetAllCharacters())
             {
                 if (!character || character.IsDead()) continue;
@@ -174,7 +174,7 @@ namespace AbominationSensor
                 if (!view || view.GetZDO() == null || view.GetZDO().GetPrefab() != "Abomination".GetStableHashCode()) continue;
                 Vector3 horizontal = character.transform.position - origin;
                 horizontal.y = 0;
-                if (horizontal.sqrMagnitude <= rangeValue * rangeValue) found.Add(character.transform.position);
+                if (horizontal.sqrMagnitude <= range * range) found.Add(character.transform.position);
             }
             if (found.Count == 0) return;
             ClearPins();
@@ -190,11 +190,11 @@ namespace AbominationSensor
                 pins.Add(pin);
             }
             player.Message(MessageHud.MessageType.Center, "Abomination found");
-            StartCoroutine(Pulse(player, rangeValue));
+            StartCoroutine(Pulse(player, range));
             if (ping && Valid(volume, .65f) > 0)
             {
-                GameObject radarClip = new GameObject("Abomination Sensor Radar");
-                AudioSource source = radarClip.AddComponent<AudioSource>();
+                GameObject radar = new GameObject("Abomination Sensor Radar");
+                AudioSource source = radar.AddComponent<AudioSource>();
                 source.clip = ping;
                 source.volume = Valid(volume, .65f);
                 source.spatialBlend = 0;
@@ -203,7 +203,7 @@ namespace AbominationSensor
                 source.dopplerLevel = 0;
                 if (AudioListener.pause) source.ignoreListenerPause = false;
                 source.Play();
-                UnityEngine.Object.Destroy(radarClip, 2);
+                UnityEngine.Object.Destroy(radar, 2);
             }
         }
 
