@@ -7,11 +7,11 @@ using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
-public sealed class JobTests
+public sealed class PluginTests
 {
     private readonly StringWriter output = new StringWriter();
 
-    public JobTests()
+    public PluginTests()
     {
         Engine.Reset();
         ItemManager.Instance.Items.Clear();
