@@ -30,9 +30,9 @@ namespace AbominationSensor
                     part.material = reader.ReadInt32();
                     part.vertices = Floats(reader, reader.ReadInt32());
                     part.triangles = new int[reader.ReadInt32()];
-                    for (int value = 0; value < part.triangles.Length; value++)
+                    for (int triangle = 0; triangle < part.triangles.Length; triangle++)
                     {
-                        part.triangles[value] = reader.ReadInt32();
+                        part.triangles[triangle] = reader.ReadInt32();
                     }
                     model.parts[index] = part;
                 }
@@ -43,9 +43,9 @@ namespace AbominationSensor
         private static float[] Floats(BinaryReader reader, int count)
         {
             float[] values = new float[count];
-            for (int value = 0; value < count; value++)
+            for (int index = 0; index < count; index++)
             {
-                values[value] = reader.ReadSingle();
+                values[index] = reader.ReadSingle();
             }
             return values;
         }
